@@ -1,0 +1,8 @@
+namespace JPOGStegosaurus;
+
+internal enum StegoAttackType
+{
+    Tail,
+    Stomp,
+    SpecialTail
+}
