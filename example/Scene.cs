@@ -68,8 +68,8 @@ public sealed class Scene
         {
             foreach ((string side, float x) in new[] { (".L", 0.006f), (".R", -0.006f) })
             {
-                Transform knee = Child(Child(hip, bones[0] + side, new(x, -0.002f, 0f)), bones[1] + side, new(0f, -0.009f, 0.002f));
-                Child(knee, bones[2] + side, new(0f, -0.0115f, -0.002f));
+                Transform knee = Child(Child(hip, bones[0] + side, new(x, -0.002f, 0f)), bones[1] + side, new(0f, -0.008f, 0.004f));
+                Child(knee, bones[2] + side, new(0f, -0.0125f, -0.004f));
             }
         }
 
