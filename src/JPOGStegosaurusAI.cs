@@ -172,7 +172,7 @@ namespace JPOGStegosaurus
 
         private void EndChase()
         {
-            targetPlayer = null!;
+            targetPlayer = null;
             Attacks.ResetSpecialAttack();
             Irritation.SetPercent(0);
             SwitchState(StegoState.Roaming);
