@@ -29,6 +29,18 @@ public sealed class Scene
     public Dictionary<string, PlayerControllerB> Players { get; } = [];
     public Dictionary<string, EnemyAI> Enemies { get; } = [];
 
+    /// <summary>
+    /// How far the armature's nose is raised above the horizontal, in degrees.
+    /// </summary>
+    public float BodyPitch
+    {
+        get
+        {
+            Vector3 forward = Stego.transform.Find("Steg_hi").forward;
+            return Mathf.Atan2(forward.y, Mathf.Sqrt(forward.x * forward.x + forward.z * forward.z)) * Mathf.Rad2Deg;
+        }
+    }
+
     public Scene(TextWriter output)
     {
         this.output = output;
@@ -276,9 +288,7 @@ public sealed class Scene
                 break;
             case ("wait", 2):
                 Wait(Number(words[1]));
-                Vector3 forward = Stego.transform.Find("Steg_hi").forward;
-                float pitch = Mathf.Atan2(forward.y, Mathf.Sqrt(forward.x * forward.x + forward.z * forward.z)) * Mathf.Rad2Deg;
-                Print($"stegosaurus at {Stego.transform.position}, yaw {Stego.transform.eulerAngles.y:F0}, body pitch {pitch:F1}");
+                Print($"stegosaurus at {Stego.transform.position}, yaw {Stego.transform.eulerAngles.y:F0}, body pitch {BodyPitch:F1}");
                 break;
             default:
                 return false;

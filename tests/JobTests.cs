@@ -185,8 +185,7 @@ public class JobTests : SceneTest
         StandStill(sloped.Stego);
         sloped.Wait(1.5f);
 
-        Vector3 forward = sloped.Stego.transform.Find("Steg_hi").forward;
-        Assert.InRange(Mathf.Atan2(forward.y, Mathf.Sqrt(forward.x * forward.x + forward.z * forward.z)) * Mathf.Rad2Deg, -11f, -9f);
+        Assert.InRange(sloped.BodyPitch, -11f, -9f);
         for (int i = 0; i < feet.Length; i++)
         {
             Vector3 foot = sloped.Stego.transform.Find(AnimatorPath(feet[i])).position;
