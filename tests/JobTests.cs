@@ -14,7 +14,7 @@ namespace Tests;
 /// </summary>
 public class JobTests : SceneTest
 {
-    private static string AnimatorPath(string bones) => "Steg_hi/Scene_Root/d/" + bones;
+    private static string BonePath(string bones) => "Steg_hi/Scene_Root/d/" + bones;
 
     private static void StandStill(JPOGStegosaurusAI stego)
     {
@@ -177,7 +177,7 @@ public class JobTests : SceneTest
         string[] feet = ["d_Spine/d_Spine1/d_UpperArm.L/d_Forearm.L/d_Hand.L", "d_Thigh.R/d_Calf.R/d_Foot.R"];
         StandStill(Stego);
         Scene.Wait(1.5f);
-        float[] flatHeights = Array.ConvertAll(feet, foot => Stego.transform.Find(AnimatorPath(foot)).position.y);
+        float[] flatHeights = Array.ConvertAll(feet, foot => Stego.transform.Find(BonePath(foot)).position.y);
 
         Scene sloped = new(TextWriter.Null);
         sloped.TiltGround(10f);
@@ -188,7 +188,7 @@ public class JobTests : SceneTest
         Assert.InRange(sloped.BodyPitch, -11f, -9f);
         for (int i = 0; i < feet.Length; i++)
         {
-            Vector3 foot = sloped.Stego.transform.Find(AnimatorPath(feet[i])).position;
+            Vector3 foot = sloped.Stego.transform.Find(BonePath(feet[i])).position;
             float groundHeight = -foot.z * Mathf.Tan(10f * Mathf.Deg2Rad);
             Assert.InRange(foot.y - groundHeight - flatHeights[i], -0.05f, 0.05f);
         }
