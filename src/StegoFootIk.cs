@@ -96,7 +96,7 @@ internal sealed class StegoFootIk
         previousStanding = standing;
         // Sliding correction fades out as the turn grows. |turn| 0 gives 1, and 0.85 or more gives
         // 0, so feet are not held in place through sharp turns.
-        float turnLock = 1f - Mathf.SmoothStep(0f, 0.85f, Mathf.Abs(turn));
+        float turnLock = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.85f, Mathf.Abs(turn)));
         foreach (Leg leg in legs) {
             leg.Apply(this, phase, running, standing, turnLock, scale, deltaTime);
         }

@@ -179,4 +179,24 @@ public class RuleTests : SceneTest
         }
         Assert.Equal(animated, foot.position.y, 4);
     }
+
+    [Fact]
+    public void SharpTurnLetsAPlantedFootMoveWithTheBody()
+    {
+        StegoFootIk footIk = StegoFootIk.Create(Stego.creatureAnimator)!;
+        Transform foot = Stego.transform.Find("Steg_hi/Scene_Root/d/d_Thigh.L/d_Calf.L/d_Foot.L");
+        footIk.Reset();
+        for (int frame = 0; frame < 30; frame++)
+        {
+            footIk.Apply(0f, false, true, 0.9f, 1f / 60f);
+        }
+        float planted = foot.position.x;
+
+        Stego.transform.position += new Vector3(0.2f, 0f, 0f);
+        for (int frame = 0; frame < 30; frame++)
+        {
+            footIk.Apply(0f, false, true, 0.9f, 1f / 60f);
+        }
+        Assert.InRange(foot.position.x - planted, 0.19f, 0.21f);
+    }
 }
