@@ -48,19 +48,19 @@ internal sealed class StegoFootIk
         Transform root = animator.transform;
         Transform? armature = root.Find("Steg_hi");
         Transform? pelvis = armature?.Find("Scene_Root/d");
-        Transform? head = pelvis?.Find("d_Spine/d_Spine1");
-        if (armature == null || pelvis == null || head == null) {
+        Transform? spine = pelvis?.Find("d_Spine/d_Spine1");
+        if (armature == null || pelvis == null || spine == null) {
             return null;
         }
         // Stance takes (first planted frame, lift frame, cycle length). For example, (68, 45, 80)
         // starts at 0.85 and lasts Repeat(-23/80, 1) = 0.7125 of the cycle, wrapping past the loop
         // point.
-        Leg? frontL = Leg.Find(head, "d_UpperArm.L/d_Forearm.L/d_Hand.L", new Vector3(0.0015454f, 0.0026085f, -0.0003369f), new Stance(68, 45, 80), new Stance(36, 20, 40));
-        Leg? frontR = Leg.Find(head, "d_UpperArm.R/d_Forearm.R/d_Hand.R", new Vector3(-0.0016079f, 0.0026152f, 0.0000752f), new Stance(26, 4, 80), new Stance(17, 40, 40));
+        Leg? frontL = Leg.Find(spine, "d_UpperArm.L/d_Forearm.L/d_Hand.L", new Vector3(0.0015454f, 0.0026085f, -0.0003369f), new Stance(68, 45, 80), new Stance(36, 20, 40));
+        Leg? frontR = Leg.Find(spine, "d_UpperArm.R/d_Forearm.R/d_Hand.R", new Vector3(-0.0016079f, 0.0026152f, 0.0000752f), new Stance(26, 4, 80), new Stance(17, 40, 40));
         Leg? rearL = Leg.Find(pelvis, "d_Thigh.L/d_Calf.L/d_Foot.L", new Vector3(-0.0015251f, 0.0034644f, 0.0013263f), new Stance(46, 27, 80), new Stance(25, 13, 40));
         Leg? rearR = Leg.Find(pelvis, "d_Thigh.R/d_Calf.R/d_Foot.R", new Vector3(0.0015933f, 0.0034683f, 0.0014133f), new Stance(5, 66, 80), new Stance(2, 32, 40));
         return frontL != null && frontR != null && rearL != null && rearR != null
-            ? new StegoFootIk(root, armature, head.Find("d_Neck/d_Neck1/d_Head"), [frontL, frontR, rearL, rearR])
+            ? new StegoFootIk(root, armature, spine.Find("d_Neck/d_Neck1/d_Head"), [frontL, frontR, rearL, rearR])
             : null;
     }
 
