@@ -45,12 +45,12 @@ internal class StegoIrritationHelper(JPOGStegosaurusAI stegoAI)
     }
 
     /// <summary>
-    /// Rate limited, and never rises while the behaviour state index is 2. The level stays clamped
-    /// to 0..Max. Returns whether a step was applied.
+    /// Rate limited, and never rises while chasing. The level stays clamped to 0..Max. Returns
+    /// whether a step was applied.
     /// </summary>
     public bool TryIncrease()
     {
-        if (stegoAI.currentBehaviourStateIndex == 2 || Time.time - lastIncrementTime < incrementInterval)
+        if (stegoAI.currentBehaviourStateIndex == (int)StegoState.Chase || Time.time - lastIncrementTime < incrementInterval)
         {
             return false;
         }

@@ -1,8 +1,7 @@
 namespace JPOGStegosaurus;
 
 /// <summary>
-/// The behaviour state indexes. Chase must stay 2: StegoIrritationHelper refuses increases at
-/// index 2.
+/// The behaviour state indexes.
 /// </summary>
 internal enum StegoState
 {
