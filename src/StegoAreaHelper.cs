@@ -20,7 +20,7 @@ namespace JPOGStegosaurus
         private readonly Collider[] overlapBuffer = new Collider[16];
 
         private const float CheckInterval = 1f;
-        private const int PlayerLayerMask = 8;
+        internal const int PlayerLayerMask = 8;
 
         public StegoAreaHelper(JPOGStegosaurusAI stegoAI)
         {

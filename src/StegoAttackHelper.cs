@@ -235,7 +235,7 @@ namespace JPOGStegosaurus
                 hitbox.position,
                 hitbox.localScale,
                 rotation,
-                1 << 3
+                StegoAreaHelper.PlayerLayerMask
             );
 
             foreach (Collider hit in hits)
