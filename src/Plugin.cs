@@ -14,7 +14,7 @@ namespace JPOGStegosaurus
         /// runs.
         /// </summary>
         internal static new ManualLogSource Logger = null!;
-        internal static new PluginConfig BoundConfig { get; private set; } = null!;
+        internal static PluginConfig BoundConfig { get; private set; } = null!;
 
         private void Awake()
         {
