@@ -152,8 +152,7 @@ namespace JPOGStegosaurus
         private IEnumerator SpikedBodyRoutine(PlayerControllerB player, DeadBodyInfo body, Transform spike, Transform headSpike)
         {
             Transform? head = body.detachedHead ? body.detachedHeadObject : null;
-            // null! keeps the non-nullable type. It is checked for null before every use.
-            Rigidbody headRigidbody = head != null ? head.GetComponent<Rigidbody>() : null!;
+            Rigidbody? headRigidbody = head != null ? head.GetComponent<Rigidbody>() : null;
 
             if (head != null)
             {
@@ -199,7 +198,7 @@ namespace JPOGStegosaurus
 
             if (head != null)
             {
-                Transform parent = RoundManager.Instance.mapPropsContainer != null
+                Transform? parent = RoundManager.Instance.mapPropsContainer != null
                     ? RoundManager.Instance.mapPropsContainer.transform : null;
 
                 // Keeps the world position. With no props container the head goes to the scene
