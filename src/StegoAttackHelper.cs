@@ -190,9 +190,7 @@ namespace JPOGStegosaurus
                 }
 
                 // Distance is measured from tailSpike1 only, within 5 units.
-                float dist = Vector3.Distance(entity.transform.position, this.stegoAI.tailSpike1.position);
-
-                if (dist < SpecialAttackEntityRange)
+                if (Vector3.Distance(entity.transform.position, this.stegoAI.tailSpike1.position) < SpecialAttackEntityRange)
                 {
                     hitEntities.Add(entity);
                     DamageEntity(entity);
